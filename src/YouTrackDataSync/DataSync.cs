@@ -458,7 +458,7 @@ namespace YouTrackDataSync
                         try
                         {
                             ProcessExternalBug(custom02, connectionString, custom01, projectId, spiraSoapService, externalBug, newDefectMappings, newTaskMappings, null, newUserMappings, newReleaseMappings,
-                                incidentCustomPropertyMappingList, incidentCustomPropertyValueMappingList, taskCustomPropertyValueMappingList, taskCustomPropertyMappingList, incidentCustomProperties, incidentMappings, taskCustomProperties, taskMappings, externalProjectID, externalProductName, incidentFieldValueSeverityMappings, incidentFieldValuePriorityMappings, incidentFieldValueStatusMappings, taskFieldValueStatusMappings, incidentFieldValueTypeMappings, userMappings, startDate, usersEquivalent, incidentFieldValuePriorityMappings, incidentFieldValueTypeMappings, taskFieldValuePriorityMappings);
+                                incidentCustomPropertyMappingList, incidentCustomPropertyValueMappingList, taskCustomPropertyValueMappingList, taskCustomPropertyMappingList, incidentCustomProperties, incidentMappings, taskCustomProperties, taskMappings, externalProjectID, externalProductName, incidentFieldValueSeverityMappings, incidentFieldValuePriorityMappings, incidentFieldValueStatusMappings, taskFieldValueStatusMappings, taskFieldValueTypeMappings, userMappings, startDate, usersEquivalent, incidentFieldValuePriorityMappings, incidentFieldValueTypeMappings, taskFieldValuePriorityMappings);
                         }
                         catch (Exception exception)
                         {
@@ -778,7 +778,7 @@ namespace YouTrackDataSync
                     var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x;
                     try
                     {
-                        apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, accessToken);
+                        apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
                     }
                     catch (Exception)
                     {
@@ -976,25 +976,25 @@ namespace YouTrackDataSync
                             if (oldAttachment.isDeleted)
                             {
                                 oldAttachment.operation = 0;
-                                attachmentsNeedOperations.Add((int)spiraAttachment.AttachmentId, "0");
+                                attachmentsNeedOperations[(int)spiraAttachment.AttachmentId] = "0";
                                 break;
                             }
                             else if (!oldAttachment.isDeleted && FileNameConverter(spiraAttachment.FilenameOrUrl) == FileNameConverter(oldAttachment.fileName) && DateTime.Compare(spiraAttachment.UploadDate, oldAttachment.creationDate) > 0
                                 && oldAttachment.fileSize != spiraAttachment.Size)
                             {
                                 oldAttachment.operation = 3;
-                                attachmentsNeedOperations.Add((int)spiraAttachment.AttachmentId, "3" + oldAttachment.internalAttachId);
+                                attachmentsNeedOperations[(int)spiraAttachment.AttachmentId] = "3" + oldAttachment.internalAttachId;
                                 break;
                             }
                             else if (FileNameConverter(spiraAttachment.FilenameOrUrl) == FileNameConverter(oldAttachment.fileName))
                             {
                                 oldAttachment.operation = 0;
-                                attachmentsNeedOperations.Add((int)spiraAttachment.AttachmentId, "0");
+                                attachmentsNeedOperations[(int)spiraAttachment.AttachmentId] = "0";
                                 break;
                             }
                             else
                             {
-                                attachmentsNeedOperations.Add((int)spiraAttachment.AttachmentId, "1");
+                                attachmentsNeedOperations[(int)spiraAttachment.AttachmentId] = "1";
                             }
                         }
                     }
@@ -1367,7 +1367,7 @@ namespace YouTrackDataSync
                     var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x;
                     try
                     {
-                        apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, accessToken);
+                        apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
                     }
                     catch (Exception)
                     {
@@ -1566,25 +1566,25 @@ namespace YouTrackDataSync
                             if (oldAttachment.isDeleted)
                             {
                                 oldAttachment.operation = 0;
-                                attachmentsNeedOperations.Add((int)spiraAttachment.AttachmentId, "0");
+                                attachmentsNeedOperations[(int)spiraAttachment.AttachmentId] = "0";
                                 break;
                             }
                             else if (!oldAttachment.isDeleted && FileNameConverter(spiraAttachment.FilenameOrUrl) == FileNameConverter(oldAttachment.fileName) && DateTime.Compare(spiraAttachment.UploadDate, oldAttachment.creationDate) > 0
                                 && oldAttachment.fileSize != spiraAttachment.Size)
                             {
                                 oldAttachment.operation = 3;
-                                attachmentsNeedOperations.Add((int)spiraAttachment.AttachmentId, "3" + oldAttachment.internalAttachId);
+                                attachmentsNeedOperations[(int)spiraAttachment.AttachmentId] = "3" + oldAttachment.internalAttachId;
                                 break;
                             }
                             else if (FileNameConverter(spiraAttachment.FilenameOrUrl) == FileNameConverter(oldAttachment.fileName))
                             {
                                 oldAttachment.operation = 0;
-                                attachmentsNeedOperations.Add((int)spiraAttachment.AttachmentId, "0");
+                                attachmentsNeedOperations[(int)spiraAttachment.AttachmentId] = "0";
                                 break;
                             }
                             else
                             {
-                                attachmentsNeedOperations.Add((int)spiraAttachment.AttachmentId, "1");
+                                attachmentsNeedOperations[(int)spiraAttachment.AttachmentId] = "1";
                             }
                         }
                     }
@@ -2609,7 +2609,7 @@ namespace YouTrackDataSync
                                         {
                                             oldAttachment.operation = 2;
                                             oldAttachment.spiraAttachId = spiraAttachment.AttachmentId.Value;
-                                            attachmentsNeedOperations.Add(oldAttachment.internalAttachId, "2");
+                                            attachmentsNeedOperations[oldAttachment.internalAttachId] = "2";
                                             break;
                                         }
                                         else if (!oldAttachment.isDeleted && FileNameConverter(spiraAttachment.FilenameOrUrl) == FileNameConverter(oldAttachment.fileName) && DateTime.Compare(spiraAttachment.UploadDate, oldAttachment.creationDate) < 0
@@ -2617,18 +2617,18 @@ namespace YouTrackDataSync
                                         {
                                             oldAttachment.operation = 3;
                                             oldAttachment.spiraAttachId = spiraAttachment.AttachmentId.Value;
-                                            attachmentsNeedOperations.Add(oldAttachment.internalAttachId, "3");
+                                            attachmentsNeedOperations[oldAttachment.internalAttachId] = "3";
                                             break;
                                         }
                                         else if (FileNameConverter(spiraAttachment.FilenameOrUrl) == FileNameConverter(oldAttachment.fileName))
                                         {
                                             oldAttachment.operation = 0;
-                                            attachmentsNeedOperations.Add(oldAttachment.internalAttachId, "0");
+                                            attachmentsNeedOperations[oldAttachment.internalAttachId] = "0";
                                             break;
                                         }
                                         else
                                         {
-                                            attachmentsNeedOperations.Add(oldAttachment.internalAttachId, "1");
+                                            attachmentsNeedOperations[oldAttachment.internalAttachId] = "1";
                                         }
                                     }
                                     else if(documents.Count() == 1 && spiraAttachment.AttachmentTypeId == (int)Constants.AttachmentType.WebLink)
@@ -3181,7 +3181,7 @@ namespace YouTrackDataSync
                                         {
                                             oldAttachment.operation = 2;
                                             oldAttachment.spiraAttachId = spiraAttachment.AttachmentId.Value;
-                                            attachmentsNeedOperations.Add(oldAttachment.internalAttachId, "2");
+                                            attachmentsNeedOperations[oldAttachment.internalAttachId] = "2";
                                             break;
                                         }
                                         else if (!oldAttachment.isDeleted && FileNameConverter(spiraAttachment.FilenameOrUrl) == FileNameConverter(oldAttachment.fileName) && DateTime.Compare(spiraAttachment.UploadDate, oldAttachment.creationDate) < 0
@@ -3189,18 +3189,18 @@ namespace YouTrackDataSync
                                         {
                                             oldAttachment.operation = 3;
                                             oldAttachment.spiraAttachId = spiraAttachment.AttachmentId.Value;
-                                            attachmentsNeedOperations.Add(oldAttachment.internalAttachId, "3");
+                                            attachmentsNeedOperations[oldAttachment.internalAttachId] = "3";
                                             break;
                                         }
                                         else if (FileNameConverter(spiraAttachment.FilenameOrUrl) == FileNameConverter(oldAttachment.fileName))
                                         {
                                             oldAttachment.operation = 0;
-                                            attachmentsNeedOperations.Add(oldAttachment.internalAttachId, "0");
+                                            attachmentsNeedOperations[oldAttachment.internalAttachId] = "0";
                                             break;
                                         }
                                         else
                                         {
-                                            attachmentsNeedOperations.Add(oldAttachment.internalAttachId, "1");
+                                            attachmentsNeedOperations[oldAttachment.internalAttachId] = "1";
                                         }
                                     }
                                     else if (documents.Count() == 1 && spiraAttachment.AttachmentTypeId == (int)Constants.AttachmentType.WebLink)
