@@ -862,9 +862,9 @@ namespace YouTrackDataSync
                             {
                                 if (x1.UserId != null)
                                 {
-                                    if (usersEquivalent.ContainsKey(x1.UserId.ToString()))
+                                    if (usersEquivalent.ContainsValue(x1.UserId.ToString()))
                                     {
-                                        equivalentAuthor = usersEquivalent[x1.UserId.ToString()];
+                                        equivalentAuthor = usersEquivalent.FirstOrDefault(u => u.Value == x1.UserId.ToString()).Key;
                                     }
                                     else
                                     {
@@ -1451,9 +1451,9 @@ namespace YouTrackDataSync
                             {
                                 if (x1.UserId != null)
                                 {
-                                    if (usersEquivalent.ContainsKey(x1.UserId.ToString()))
+                                    if (usersEquivalent.ContainsValue(x1.UserId.ToString()))
                                     {
-                                        equivalentAuthor = usersEquivalent[x1.UserId.ToString()];
+                                        equivalentAuthor = usersEquivalent.FirstOrDefault(u => u.Value == x1.UserId.ToString()).Key;
                                     }
                                     else
                                     {

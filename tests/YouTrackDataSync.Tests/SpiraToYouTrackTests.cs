@@ -58,6 +58,7 @@ namespace YouTrackDataSync.Tests
                 JArray comments = (JArray)sync.IssueNamed("Report export times out")["comments"];
                 Assert.Single(comments);
                 Assert.Contains("Happens with reports over 10 MB [SpiraYouTrackDataSync 1]", (string)comments[0]["text"]);
+                Assert.Equal("ring-2", (string)comments[0]["author"]["ringId"]);
             }
         }
 
