@@ -25,8 +25,6 @@ namespace YouTrackDataSync
             binding.MaxBufferSize = int.MaxValue;
             binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
             binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
-            binding.SendTimeout = TimeSpan.FromMinutes(10);
-            binding.ReceiveTimeout = TimeSpan.FromMinutes(10);
             return new SoapServiceClient(binding, new EndpointAddress(serviceUrl));
         }
     }
