@@ -51,12 +51,22 @@ namespace YouTrackDataSync
         }
 
         /// <summary>
-        /// Keeps the reference hash, so equal attachments can hash differently and dictionary or
-        /// set lookups may miss them.
+        /// Hashes the fields that Equals compares, so equal attachments hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (internalAttachId?.GetHashCode() ?? 0);
+                hash = hash * 31 + (fileName?.GetHashCode() ?? 0);
+                hash = hash * 31 + (fileExtension?.GetHashCode() ?? 0);
+                hash = hash * 31 + (description?.GetHashCode() ?? 0);
+                hash = hash * 31 + creationDate.GetHashCode();
+                hash = hash * 31 + (authorId?.GetHashCode() ?? 0);
+                hash = hash * 31 + fileSize;
+                return hash * 31 + EqualityComparer<byte[]>.Default.GetHashCode(buffer);
+            }
         }
 
         public override string ToString()

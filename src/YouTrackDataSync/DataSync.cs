@@ -529,7 +529,7 @@ namespace YouTrackDataSync
             if (!string.IsNullOrEmpty(remoteIncident.Description) && !remoteIncident.Description.Contains("Description Not Specified"))
             {
                 incidentDescription = remoteIncident.Description;
-                InternalFunctions.HtmlRenderAsPlainText(incidentDescription);
+                incidentDescription = InternalFunctions.HtmlRenderAsPlainText(incidentDescription);
             }
 
             //Get the Associations and attachments for the incident
@@ -973,7 +973,7 @@ namespace YouTrackDataSync
                     {
                         if (spiraAttachment.AttachmentTypeId != (int)Constants.AttachmentType.WebLink)
                         {
-                            if (oldAttachment.isDeleted)
+                            if (oldAttachment.isDeleted && FileNameConverter(spiraAttachment.FilenameOrUrl) == FileNameConverter(oldAttachment.fileName))
                             {
                                 oldAttachment.operation = 0;
                                 attachmentsNeedOperations[(int)spiraAttachment.AttachmentId] = "0";
@@ -1129,7 +1129,7 @@ namespace YouTrackDataSync
             if (!string.IsNullOrEmpty(remoteTask.Description) && !remoteTask.Description.Contains("Description Not Specified"))
             {
                 taskDescription = remoteTask.Description;
-                InternalFunctions.HtmlRenderAsPlainText(taskDescription);
+                taskDescription = InternalFunctions.HtmlRenderAsPlainText(taskDescription);
             }
 
             //Get the Associations and attachments for the task
@@ -1563,7 +1563,7 @@ namespace YouTrackDataSync
                     {
                         if (spiraAttachment.AttachmentTypeId != (int)Constants.AttachmentType.WebLink)
                         {
-                            if (oldAttachment.isDeleted)
+                            if (oldAttachment.isDeleted && FileNameConverter(spiraAttachment.FilenameOrUrl) == FileNameConverter(oldAttachment.fileName))
                             {
                                 oldAttachment.operation = 0;
                                 attachmentsNeedOperations[(int)spiraAttachment.AttachmentId] = "0";
@@ -2645,7 +2645,7 @@ namespace YouTrackDataSync
                                 {
                                     foreach (Attachment oldAttachment in oldAttachments)
                                     {
-                                        if (attachment.Key.ToString() == oldAttachment.internalAttachId)
+                                        if (attachment.Key.ToString() == oldAttachment.internalAttachId && !oldAttachment.isDeleted)
                                         {
                                             //Creating the Attachment in Spira incidents
                                             List<RemoteLinkedArtifact> artifacts = new List<RemoteLinkedArtifact>();
@@ -2695,11 +2695,11 @@ namespace YouTrackDataSync
                                             List<RemoteLinkedArtifact> artifacts = new List<RemoteLinkedArtifact>();
                                             artifacts.Add(new RemoteLinkedArtifact { ArtifactId = remoteIncident.IncidentId.Value, ArtifactTypeId = (int)Constants.ArtifactType.Incident });
                                             RemoteDocument attachment2 = new RemoteDocument();
-                                            attachment2.AttachmentTypeName = oldAttachment.fileName + "." + oldAttachment.fileExtension;
+                                            attachment2.AttachmentTypeName = oldAttachment.fileName;
                                             attachment2.AttachmentTypeId = (int)Constants.AttachmentType.FileAttachment;
                                             attachment2.Description = oldAttachment.description;
                                             attachment2.ProjectId = projectId;
-                                            attachment2.FilenameOrUrl = oldAttachment.fileName + "." + oldAttachment.fileExtension;
+                                            attachment2.FilenameOrUrl = oldAttachment.fileName;
                                             attachment2.AttachedArtifacts = artifacts.ToArray();
                                             spiraSoapService.Document_AddFile(attachment2, oldAttachment.buffer);
 
@@ -3217,7 +3217,7 @@ namespace YouTrackDataSync
                                 {
                                     foreach (Attachment oldAttachment in oldAttachments)
                                     {
-                                        if (attachment.Key.ToString() == oldAttachment.internalAttachId)
+                                        if (attachment.Key.ToString() == oldAttachment.internalAttachId && !oldAttachment.isDeleted)
                                         {
                                             //Creating the Attachment in Spira tasks
                                             List<RemoteLinkedArtifact> artifacts = new List<RemoteLinkedArtifact>();
@@ -3267,11 +3267,11 @@ namespace YouTrackDataSync
                                             List<RemoteLinkedArtifact> artifacts = new List<RemoteLinkedArtifact>();
                                             artifacts.Add(new RemoteLinkedArtifact { ArtifactId = remoteTask.TaskId.Value, ArtifactTypeId = (int)Constants.ArtifactType.Task });
                                             RemoteDocument attachment2 = new RemoteDocument();
-                                            attachment2.AttachmentTypeName = oldAttachment.fileName + "." + oldAttachment.fileExtension;
+                                            attachment2.AttachmentTypeName = oldAttachment.fileName;
                                             attachment2.AttachmentTypeId = (int)Constants.AttachmentType.FileAttachment;
                                             attachment2.Description = oldAttachment.description;
                                             attachment2.ProjectId = projectId;
-                                            attachment2.FilenameOrUrl = oldAttachment.fileName + "." + oldAttachment.fileExtension;
+                                            attachment2.FilenameOrUrl = oldAttachment.fileName;
                                             attachment2.AttachedArtifacts = artifacts.ToArray();
                                             spiraSoapService.Document_AddFile(attachment2, oldAttachment.buffer);
 

@@ -29,6 +29,8 @@ namespace YouTrackDataSync.Tests
                 Assert.Single(sync.Spira.Data.Incidents, i => i.Name == "Login page crashes on every submit");
                 Assert.Equal(2, sync.Spira.Data.Incidents.Count);
                 Assert.Equal(4, sync.YouTrack.Issues.Count);
+                Assert.DoesNotContain(sync.Spira.Data.Incidents.Select(i => i.Description).Concat(sync.Spira.Data.Tasks.Select(t => t.Description)), d => d.Contains("&lt;"));
+                Assert.DoesNotContain(sync.YouTrack.Issues, i => ((string)i["description"]).Contains("<"));
             }
         }
 
@@ -38,19 +40,20 @@ namespace YouTrackDataSync.Tests
             using (Sync sync = new Sync())
             {
                 sync.Run();
+                int incidentId = sync.Spira.Data.Incidents.Single(i => i.Name == "Login page crashes on submit").IncidentId.Value;
                 JArray attachments = (JArray)sync.YouTrack.Issue("2-1")["attachments"];
+                attachments[0]["removed"] = true;
                 attachments.Add(new JObject { ["id"] = "6-900", ["name"] = "trace.txt", ["created"] = 0, ["updated"] = 0, ["removed"] = false, ["size"] = 2, ["author"] = new JObject { ["ringId"] = "ring-2" }, ["content"] = "b2s=" });
                 foreach (string name in new[] { "first.txt", "second.txt" })
                 {
-                    sync.Spira.Data.Documents.Add(new StoredDocument { AttachmentId = sync.Spira.Data.Documents.Count + 100, ProjectId = 1, AttachmentTypeId = 1, FilenameOrUrl = name, Size = 2, Content = new byte[] { 111, 107 },
-                        AttachedArtifacts = new[] { new RemoteLinkedArtifact { ArtifactId = 1, ArtifactTypeId = 3 } } });
-                    sync.Spira.Data.Incidents.Single(i => i.IncidentId == 1).LastUpdateDate = DateTime.UtcNow;
+                    sync.Spira.Data.Documents.Add(new StoredDocument { AttachmentId = sync.Spira.Data.Documents.Max(d => d.AttachmentId) + 1, ProjectId = 1, AttachmentTypeId = 1, FilenameOrUrl = name, Size = 2, Content = new byte[] { 111, 107 },
+                        AttachedArtifacts = new[] { new RemoteLinkedArtifact { ArtifactId = incidentId, ArtifactTypeId = 3 } } });
+                    sync.Spira.Data.Incidents.Single(i => i.IncidentId == incidentId).LastUpdateDate = DateTime.UtcNow;
                     sync.Run();
                 }
 
-                Assert.Equal(new[] { "export-log.txt", "first.txt", "second.txt" }, sync.IssueNamed("Report export times out")["attachments"].Select(a => (string)a["name"]));
-                int incidentId = sync.Spira.Data.Incidents.Single(i => i.Name == "Login page crashes on submit").IncidentId.Value;
-                Assert.Contains(sync.Spira.Data.Documents, d => d.AttachedArtifacts[0].ArtifactId == incidentId && d.FilenameOrUrl == "trace.txt");
+                Assert.Equal(new[] { "console.log", "steps.txt", "trace.txt", "first.txt", "second.txt" }, attachments.Select(a => (string)a["name"]));
+                Assert.Equal(new[] { "first.txt", "second.txt", "steps.txt", "trace.txt" }, sync.Spira.Data.Documents.Where(d => d.AttachedArtifacts[0].ArtifactId == incidentId && d.AttachedArtifacts[0].ArtifactTypeId == 3 && d.AttachmentTypeId == 1).Select(d => d.FilenameOrUrl).OrderBy(n => n));
                 Assert.DoesNotContain(sync.Messages, m => m.StartsWith("ER06") || m.StartsWith("ER 67"));
             }
         }

@@ -75,9 +75,13 @@ namespace YouTrackDataSync.Tests
                 Assert.Equal(new[] { "console.log:TypeError: form is undefined\n", "steps.txt:1. open /login\n2. press Send\n" }, files());
 
                 sync.YouTrack.Issue("2-1")["attachments"][0]["removed"] = true;
+                JToken steps = sync.YouTrack.Issue("2-1")["attachments"][1];
+                steps["content"] = Convert.ToBase64String(Encoding.UTF8.GetBytes("1. open /login\n"));
+                steps["size"] = 15;
+                steps["updated"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 sync.Run();
 
-                Assert.Equal(new[] { "steps.txt:1. open /login\n2. press Send\n" }, files());
+                Assert.Equal(new[] { "steps.txt:1. open /login\n" }, files());
             }
         }
     }
