@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections;
 
 namespace YouTrackDataSync
 {
@@ -47,7 +47,7 @@ namespace YouTrackDataSync
                    creationDate == a.creationDate &&
                    authorId == a.authorId &&
                    fileSize == a.fileSize &&
-                   EqualityComparer<byte[]>.Default.Equals(buffer, a.buffer);
+                   StructuralComparisons.StructuralEqualityComparer.Equals(buffer, a.buffer);
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace YouTrackDataSync
                 hash = hash * 31 + creationDate.GetHashCode();
                 hash = hash * 31 + (authorId?.GetHashCode() ?? 0);
                 hash = hash * 31 + fileSize;
-                return hash * 31 + EqualityComparer<byte[]>.Default.GetHashCode(buffer);
+                return hash * 31 + StructuralComparisons.StructuralEqualityComparer.GetHashCode(buffer);
             }
         }
 

@@ -760,14 +760,13 @@ namespace YouTrackDataSync
                         var bodyC = Markdown.ToHtml(apiResponse[count]["text"].Value<string>());
                         var authorC = apiResponse[count]["author"]["ringId"].Value<string>();
                         var equivalentAuthorC = "";
-                        selectedFieldMapping = FindUserMappingByInternalId(serverHome, acToken, 0, "", userMappings, newUserMappings, projectId, spiraSoapService);
-                        if (selectedFieldMapping != null)
+                        if (!string.IsNullOrEmpty(authorC) && usersEquivalent.ContainsKey(authorC))
                         {
-                            equivalentAuthorC = selectedFieldMapping.InternalId.ToString();
+                            equivalentAuthorC = usersEquivalent[authorC];
                         }
                         else
                         {
-                            LogTraceEvent(eventLog, "Warning: User '" + remoteIncident.OpenerId.Value + "' is not mapped into DataSync options to this external product. Skipping associations.", EventLogEntryType.Information);
+                            LogTraceEvent(eventLog, "Warning: User '" + authorC + "' is not mapped into DataSync options to this external product. Skipping associations.", EventLogEntryType.Information);
                         }
 
                         var dateC = DateTimeOffset.FromUnixTimeMilliseconds(apiResponse[count]["created"].Value<long>());
@@ -775,7 +774,7 @@ namespace YouTrackDataSync
                         oldComments.Add(new Comment(idC, bodyC, equivalentAuthorC, dateC.DateTime, deletedC, newIssueId, incidentId, 0));
                     }
 
-                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x;
+                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x;
                     try
                     {
                         apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
@@ -1016,7 +1015,7 @@ namespace YouTrackDataSync
                         var attachmentUrl = "";
                         var jsonData = "{";
                         jsonData += "\"base64Content\":\"multipart/form-data," + System.Convert.ToBase64String(blobSpiraAttachment) + "\",";
-                        jsonData += "\"extension\":\"" + spiraAttachment.FilenameOrUrl.Split('.')[1] + "\",";
+                        jsonData += "\"extension\":\"" + System.IO.Path.GetExtension(spiraAttachment.FilenameOrUrl).TrimStart('.') + "\",";
                         jsonData += "\"name\":\"" + spiraAttachment.FilenameOrUrl + "\",";
                         if (!string.IsNullOrEmpty(attachmentUrl))
                         {
@@ -1043,7 +1042,7 @@ namespace YouTrackDataSync
                         var attachmentUrl = "";
                         var jsonData = "{";
                         jsonData += "\"base64Content\":\"multipart/form-data," + System.Convert.ToBase64String(blobSpiraAttachment) + "\",";
-                        jsonData += "\"extension\":\"" + spiraAttachment.FilenameOrUrl.Split('.')[1] + "\",";
+                        jsonData += "\"extension\":\"" + System.IO.Path.GetExtension(spiraAttachment.FilenameOrUrl).TrimStart('.') + "\",";
                         jsonData += "\"name\":\"" + spiraAttachment.FilenameOrUrl + "\",";
                         if (!string.IsNullOrEmpty(attachmentUrl))
                         {
@@ -1349,14 +1348,13 @@ namespace YouTrackDataSync
                         var bodyC = Markdown.ToHtml(apiResponse[count]["text"].Value<string>());
                         var authorC = apiResponse[count]["author"]["ringId"].Value<string>();
                         var equivalentAuthorC = "";
-                        selectedFieldMapping = FindUserMappingByInternalId(serverHome, acToken, 0, "", userMappings, newUserMappings, projectId, spiraSoapService);
-                        if (selectedFieldMapping != null)
+                        if (!string.IsNullOrEmpty(authorC) && usersEquivalent.ContainsKey(authorC))
                         {
-                            equivalentAuthorC = selectedFieldMapping.InternalId.ToString();
+                            equivalentAuthorC = usersEquivalent[authorC];
                         }
                         else
                         {
-                            LogTraceEvent(eventLog, "Warning: User '" + remoteTask.CreatorId.Value + "' is not mapped into DataSync options to this external product. Skipping associations.", EventLogEntryType.Information);
+                            LogTraceEvent(eventLog, "Warning: User '" + authorC + "' is not mapped into DataSync options to this external product. Skipping associations.", EventLogEntryType.Information);
                         }
 
                         var dateC = DateTimeOffset.FromUnixTimeMilliseconds(apiResponse[count]["created"].Value<long>());
@@ -1364,7 +1362,7 @@ namespace YouTrackDataSync
                         oldComments.Add(new Comment(idC, bodyC, equivalentAuthorC, dateC.DateTime, deletedC, newIssueId, taskId, 0));
                     }
 
-                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x;
+                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x;
                     try
                     {
                         apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
@@ -1606,7 +1604,7 @@ namespace YouTrackDataSync
                         var attachmentUrl = "";
                         var jsonData = "{";
                         jsonData += "\"base64Content\":\"multipart/form-data," + System.Convert.ToBase64String(blobSpiraAttachment) + "\",";
-                        jsonData += "\"extension\":\"" + spiraAttachment.FilenameOrUrl.Split('.')[1] + "\",";
+                        jsonData += "\"extension\":\"" + System.IO.Path.GetExtension(spiraAttachment.FilenameOrUrl).TrimStart('.') + "\",";
                         jsonData += "\"name\":\"" + spiraAttachment.FilenameOrUrl + "\",";
                         if (!string.IsNullOrEmpty(attachmentUrl))
                         {
@@ -1633,7 +1631,7 @@ namespace YouTrackDataSync
                         var attachmentUrl = "";
                         var jsonData = "{";
                         jsonData += "\"base64Content\":\"multipart/form-data," + System.Convert.ToBase64String(blobSpiraAttachment) + "\",";
-                        jsonData += "\"extension\":\"" + spiraAttachment.FilenameOrUrl.Split('.')[1] + "\",";
+                        jsonData += "\"extension\":\"" + System.IO.Path.GetExtension(spiraAttachment.FilenameOrUrl).TrimStart('.') + "\",";
                         jsonData += "\"name\":\"" + spiraAttachment.FilenameOrUrl + "\",";
                         if (!string.IsNullOrEmpty(attachmentUrl))
                         {
@@ -2281,7 +2279,7 @@ namespace YouTrackDataSync
                             }
                             else
                             {
-                                remoteIncident.OwnerId = null;
+                                remoteIncident.OpenerId = null;
                             }
                         }
 
@@ -2312,6 +2310,7 @@ namespace YouTrackDataSync
                                     errorMessage += messageItem.FieldName + "=" + messageItem.Message + " \n";
                                 }
                                 LogErrorEvent("ER 55: Error Adding table " + externalBugId + " to " + productName + " (" + errorMessage + ")\n" + exception.StackTrace, EventLogEntryType.Error);
+                                return;
                             }
                             catch (Exception exception)
                             {
@@ -2897,6 +2896,7 @@ namespace YouTrackDataSync
                                     errorMessage += messageItem.FieldName + "=" + messageItem.Message + " \n";
                                 }
                                 LogErrorEvent("ER 55: Error Adding  table " + externalBugId + " to " + productName + " (" + errorMessage + ")\n" + exception.StackTrace, EventLogEntryType.Error);
+                                return;
                             }
                             catch (Exception exception)
                             {

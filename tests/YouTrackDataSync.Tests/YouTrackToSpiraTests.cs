@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using SpiraStub;
 using Xunit;
 using YouTrackDataSync.SpiraSoapService;
 
@@ -27,6 +28,13 @@ namespace YouTrackDataSync.Tests
                 Assert.Equal(11, incident.CustomProperties.Single(p => p.PropertyNumber == 1).IntegerValue);
                 Assert.Contains(sync.Spira.Data.Documents, d => d.AttachedArtifacts[0].ArtifactId == incident.IncidentId && d.FilenameOrUrl == sync.YouTrackUrl + "issue/2-1");
                 Assert.EndsWith(DataSync.DATA_SYNC_TOKEN, (string)sync.YouTrack.Issue("2-1")["description"]);
+
+                sync.YouTrack.Issue("2-1")["reporter"] = "ring-9";
+                sync.YouTrack.Issue("2-1")["updated"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                sync.Run();
+                incident = sync.Spira.Data.Incidents.Single(i => i.Name == "Login page crashes on submit");
+                Assert.Null(incident.OpenerId);
+                Assert.Equal(1, incident.OwnerId);
             }
         }
 
@@ -44,6 +52,14 @@ namespace YouTrackDataSync.Tests
                 Assert.Equal(2, task.OwnerId);
                 Assert.Equal(1, task.CreatorId);
                 Assert.DoesNotContain(sync.Messages, m => m.StartsWith("ER45"));
+
+                sync.Spira.Data.Documents.Add(new StoredDocument { AttachmentId = sync.Spira.Data.Documents.Max(d => d.AttachmentId) + 1, ProjectId = 1, AttachmentTypeId = 1, FilenameOrUrl = "spira-notes.txt", Size = 2, Content = new byte[] { 111, 107 },
+                    AttachedArtifacts = new[] { new RemoteLinkedArtifact { ArtifactId = task.TaskId.Value, ArtifactTypeId = 6 } } });
+                JObject issue = sync.YouTrack.Issue("2-2");
+                ((JArray)issue["attachments"]).Add(new JObject { ["id"] = "6-900", ["name"] = "install-notes.txt", ["created"] = 0, ["updated"] = 0, ["removed"] = false, ["size"] = 2, ["author"] = new JObject { ["ringId"] = "ring-2" }, ["content"] = "b2s=" });
+                issue["updated"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                sync.Run();
+                Assert.Contains(sync.Spira.Data.Documents, d => d.AttachedArtifacts[0].ArtifactId == task.TaskId && d.AttachedArtifacts[0].ArtifactTypeId == 6 && d.FilenameOrUrl == "install-notes.txt");
             }
         }
 
