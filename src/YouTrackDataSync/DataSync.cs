@@ -747,13 +747,13 @@ namespace YouTrackDataSync
                     connectionString += "/";
                 }
 
-                var x = 100;
+                var pageSize = 100;
                 var skip = 0;
-                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x, acToken);
+                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + pageSize, acToken);
 
                 while (apiResponse.Count > 0)
                 {
-                    skip += x;
+                    skip += pageSize;
                     for (int count = 0; count < apiResponse.Count; count++)
                     {
                         var idC = apiResponse[count]["id"].Value<string>();
@@ -774,7 +774,7 @@ namespace YouTrackDataSync
                         oldComments.Add(new Comment(idC, bodyC, equivalentAuthorC, dateC.DateTime, deletedC, newIssueId, incidentId, 0));
                     }
 
-                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x;
+                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + pageSize;
                     try
                     {
                         apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
@@ -797,7 +797,7 @@ namespace YouTrackDataSync
                     {
                         canAdd = true;
                     }
-                    foreach (var x1 in oldComments)
+                    foreach (var oldComment in oldComments)
                     {
                         if (lastComment.Text.Contains(DATA_SYNC_COMMENT_TOKEN))
                         {
@@ -806,7 +806,7 @@ namespace YouTrackDataSync
                                 int startPosition = lastComment.Text.IndexOf(DATA_SYNC_COMMENT_TOKEN) + DATA_SYNC_COMMENT_TOKEN.Length;
                                 int endPosition = lastComment.Text.LastIndexOf("]");
                                 var commentId = lastComment.Text.Substring(startPosition, endPosition - startPosition).Trim();
-                                if (lastComment.CommentId.ToString() == commentId || x1.commentId == commentId)
+                                if (lastComment.CommentId.ToString() == commentId || oldComment.commentId == commentId)
                                 {
                                     canAdd = false;
                                     break;
@@ -818,14 +818,14 @@ namespace YouTrackDataSync
                             }
 
                         }
-                        else if (x1.body.Contains(DATA_SYNC_COMMENT_TOKEN))
+                        else if (oldComment.body.Contains(DATA_SYNC_COMMENT_TOKEN))
                         {
                             try
                             {
-                                int startPositionC = x1.body.IndexOf(DATA_SYNC_COMMENT_TOKEN) + DATA_SYNC_COMMENT_TOKEN.Length;
-                                int endPositionC = x1.body.LastIndexOf("]");
-                                var commentIdC = x1.body.Substring(startPositionC, endPositionC - startPositionC).Trim();
-                                if (lastComment.CommentId.ToString() == commentIdC || x1.commentId == commentIdC)
+                                int startPositionC = oldComment.body.IndexOf(DATA_SYNC_COMMENT_TOKEN) + DATA_SYNC_COMMENT_TOKEN.Length;
+                                int endPositionC = oldComment.body.LastIndexOf("]");
+                                var commentIdC = oldComment.body.Substring(startPositionC, endPositionC - startPositionC).Trim();
+                                if (lastComment.CommentId.ToString() == commentIdC || oldComment.commentId == commentIdC)
                                 {
                                     canAdd = false;
                                     break;
@@ -853,34 +853,34 @@ namespace YouTrackDataSync
                 foreach (var comment in commentsNotInExternalIssue)
                 {
                     var equivalentAuthor = "";
-                    foreach (RemoteComment x1 in lastComments)
+                    foreach (RemoteComment lastComment in lastComments)
                     {
-                        if (x1.CommentId == comment)
+                        if (lastComment.CommentId == comment)
                         {
                             try
                             {
-                                if (x1.UserId != null)
+                                if (lastComment.UserId != null)
                                 {
-                                    if (usersEquivalent.ContainsValue(x1.UserId.ToString()))
+                                    if (usersEquivalent.ContainsValue(lastComment.UserId.ToString()))
                                     {
-                                        equivalentAuthor = usersEquivalent.FirstOrDefault(u => u.Value == x1.UserId.ToString()).Key;
+                                        equivalentAuthor = usersEquivalent.FirstOrDefault(u => u.Value == lastComment.UserId.ToString()).Key;
                                     }
                                     else
                                     {
-                                        LogTraceEvent(eventLog, "Warning: User '" + x1.UserId + "' is not mapped into DataSync options to this external product. Skipping associations.", EventLogEntryType.Information);
+                                        LogTraceEvent(eventLog, "Warning: User '" + lastComment.UserId + "' is not mapped into DataSync options to this external product. Skipping associations.", EventLogEntryType.Information);
                                     }
                                 }
 
-                                var date = new DateTimeOffset(DateTime.SpecifyKind((DateTime)x1.CreationDate, DateTimeKind.Utc));
+                                var date = new DateTimeOffset(DateTime.SpecifyKind((DateTime)lastComment.CreationDate, DateTimeKind.Utc));
                                 var unixDateTime = date.ToUnixTimeMilliseconds();
-                                if (!x1.Text.Contains(DATA_SYNC_COMMENT_TOKEN))
+                                if (!lastComment.Text.Contains(DATA_SYNC_COMMENT_TOKEN))
                                 {
-                                    x1.Text = x1.Text + " " + DATA_SYNC_COMMENT_TOKEN + " " + x1.CommentId + "]";
+                                    lastComment.Text = lastComment.Text + " " + DATA_SYNC_COMMENT_TOKEN + " " + lastComment.CommentId + "]";
                                 }
 
                                 comments = "{";
                                 comments += "\"created\":\"" + unixDateTime.ToString() + "\",";
-                                comments += "\"text\":\"" + DescritionHTMLconverter(Markdown.ToHtml(x1.Text)) + "\",";
+                                comments += "\"text\":\"" + DescritionHTMLconverter(Markdown.ToHtml(lastComment.Text)) + "\",";
                                 comments += "\"$type\":\"IssueComment\",";
                                 if (!string.IsNullOrEmpty(equivalentAuthor))
                                 {
@@ -928,13 +928,13 @@ namespace YouTrackDataSync
                 //gets Attachments from the external issue
                 List<Attachment> oldAttachments = new List<Attachment>();
 
-                var x = 100;
+                var pageSize = 100;
                 var skip = 0;
-                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + x, acToken);
+                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + pageSize, acToken);
 
                 while (apiResponse.Count > 0)
                 {
-                    skip += x;
+                    skip += pageSize;
                     for (int count = 0; count < apiResponse.Count; count++)
                     {
                         var isDeleted = apiResponse[count]["removed"].Value<bool>();
@@ -948,7 +948,7 @@ namespace YouTrackDataSync
                         oldAttachments.Add(new Attachment(idOfAttachment, -1, nameOfFile, "", "", date.DateTime, "", sizeOfAttachment, null, isDeleted, 1));
                     }
 
-                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + x;
+                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + pageSize;
                     try
                     {
                         apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
@@ -1335,13 +1335,13 @@ namespace YouTrackDataSync
                     connectionString += "/";
                 }
 
-                var x = 100;
+                var pageSize = 100;
                 var skip = 0;
-                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x, acToken);
+                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + pageSize, acToken);
 
                 while (apiResponse.Count > 0)
                 {
-                    skip += x;
+                    skip += pageSize;
                     for (int count = 0; count < apiResponse.Count; count++)
                     {
                         var idC = apiResponse[count]["id"].Value<string>();
@@ -1362,7 +1362,7 @@ namespace YouTrackDataSync
                         oldComments.Add(new Comment(idC, bodyC, equivalentAuthorC, dateC.DateTime, deletedC, newIssueId, taskId, 0));
                     }
 
-                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x;
+                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + pageSize;
                     try
                     {
                         apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
@@ -1385,7 +1385,7 @@ namespace YouTrackDataSync
                     {
                         canAdd = true;
                     }
-                    foreach (var x1 in oldComments)
+                    foreach (var oldComment in oldComments)
                     {
                         if (lastComment.Text.Contains(DATA_SYNC_COMMENT_TOKEN))
                         {
@@ -1394,7 +1394,7 @@ namespace YouTrackDataSync
                                 int startPosition = lastComment.Text.IndexOf(DATA_SYNC_COMMENT_TOKEN) + DATA_SYNC_COMMENT_TOKEN.Length;
                                 int endPosition = lastComment.Text.LastIndexOf("]");
                                 var commentId = lastComment.Text.Substring(startPosition, endPosition - startPosition).Trim();
-                                if (lastComment.CommentId.ToString() == commentId || x1.commentId == commentId)
+                                if (lastComment.CommentId.ToString() == commentId || oldComment.commentId == commentId)
                                 {
                                     canAdd = false;
                                     break;
@@ -1406,14 +1406,14 @@ namespace YouTrackDataSync
                             }
 
                         }
-                        else if (x1.body.Contains(DATA_SYNC_COMMENT_TOKEN))
+                        else if (oldComment.body.Contains(DATA_SYNC_COMMENT_TOKEN))
                         {
                             try
                             {
-                                int startPositionC = x1.body.IndexOf(DATA_SYNC_COMMENT_TOKEN) + DATA_SYNC_COMMENT_TOKEN.Length;
-                                int endPositionC = x1.body.LastIndexOf("]");
-                                var commentIdC = x1.body.Substring(startPositionC, endPositionC - startPositionC).Trim();
-                                if (lastComment.CommentId.ToString() == commentIdC || x1.commentId == commentIdC)
+                                int startPositionC = oldComment.body.IndexOf(DATA_SYNC_COMMENT_TOKEN) + DATA_SYNC_COMMENT_TOKEN.Length;
+                                int endPositionC = oldComment.body.LastIndexOf("]");
+                                var commentIdC = oldComment.body.Substring(startPositionC, endPositionC - startPositionC).Trim();
+                                if (lastComment.CommentId.ToString() == commentIdC || oldComment.commentId == commentIdC)
                                 {
                                     canAdd = false;
                                     break;
@@ -1441,34 +1441,34 @@ namespace YouTrackDataSync
                 foreach (var comment in commentsNotInExternalIssue)
                 {
                     var equivalentAuthor = "";
-                    foreach (RemoteComment x1 in lastComments)
+                    foreach (RemoteComment lastComment in lastComments)
                     {
-                        if (x1.CommentId == comment)
+                        if (lastComment.CommentId == comment)
                         {
                             try
                             {
-                                if (x1.UserId != null)
+                                if (lastComment.UserId != null)
                                 {
-                                    if (usersEquivalent.ContainsValue(x1.UserId.ToString()))
+                                    if (usersEquivalent.ContainsValue(lastComment.UserId.ToString()))
                                     {
-                                        equivalentAuthor = usersEquivalent.FirstOrDefault(u => u.Value == x1.UserId.ToString()).Key;
+                                        equivalentAuthor = usersEquivalent.FirstOrDefault(u => u.Value == lastComment.UserId.ToString()).Key;
                                     }
                                     else
                                     {
-                                        LogTraceEvent(eventLog, "Warning: User '" + x1.UserId + "' is not mapped into DataSync options to this external product. Skipping associations.", EventLogEntryType.Information);
+                                        LogTraceEvent(eventLog, "Warning: User '" + lastComment.UserId + "' is not mapped into DataSync options to this external product. Skipping associations.", EventLogEntryType.Information);
                                     }
                                 }
 
-                                var date = new DateTimeOffset(DateTime.SpecifyKind((DateTime)x1.CreationDate, DateTimeKind.Utc));
+                                var date = new DateTimeOffset(DateTime.SpecifyKind((DateTime)lastComment.CreationDate, DateTimeKind.Utc));
                                 var unixDateTime = date.ToUnixTimeMilliseconds();
-                                if (!x1.Text.Contains(DATA_SYNC_COMMENT_TOKEN))
+                                if (!lastComment.Text.Contains(DATA_SYNC_COMMENT_TOKEN))
                                 {
-                                    x1.Text = x1.Text + " " + DATA_SYNC_COMMENT_TOKEN + " " + x1.CommentId + "]";
+                                    lastComment.Text = lastComment.Text + " " + DATA_SYNC_COMMENT_TOKEN + " " + lastComment.CommentId + "]";
                                 }
 
                                 comments = "{";
                                 comments += "\"created\":\"" + unixDateTime.ToString() + "\",";
-                                comments += "\"text\":\"" + DescritionHTMLconverter(Markdown.ToHtml(x1.Text)) + "\",";
+                                comments += "\"text\":\"" + DescritionHTMLconverter(Markdown.ToHtml(lastComment.Text)) + "\",";
                                 comments += "\"$type\":\"IssueComment\",";
                                 if (!string.IsNullOrEmpty(equivalentAuthor))
                                 {
@@ -1517,13 +1517,13 @@ namespace YouTrackDataSync
                 //gets Attachments from the external issue
                 List<Attachment> oldAttachments = new List<Attachment>();
 
-                var x = 100;
+                var pageSize = 100;
                 var skip = 0;
-                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + x, acToken);
+                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + pageSize, acToken);
 
                 while (apiResponse.Count > 0)
                 {
-                    skip += x;
+                    skip += pageSize;
                     for (int count = 0; count < apiResponse.Count; count++)
                     {
                         var isDeleted = apiResponse[count]["removed"].Value<bool>();
@@ -1537,7 +1537,7 @@ namespace YouTrackDataSync
                         oldAttachments.Add(new Attachment(idOfAttachment, -1, nameOfFile, "", "", date.DateTime, "", sizeOfAttachment, null, isDeleted, 1));
                     }
 
-                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + x;
+                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + pageSize;
                     try
                     {
                         apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
@@ -1984,10 +1984,10 @@ namespace YouTrackDataSync
             {
                 serverHome += "/";
             }
-            var x = 300;
+            var pageSize = 300;
             var skip = 0;
             
-            JObject json = (JObject)InternalFunctions.httpGET(serverHome + "api/issues/" + externalBugId + "?fields=created,updated,resolved,summary,description,project(id,name),reporter(ringId),customFields(projectCustomField(field(name)),value($type,ringId,buildLink,color(id),fullName,id,isResolved,localizedName,login,minutes,name,presentation,text))&$skip=" + skip + "&$top=" + x, acToken);
+            JObject json = (JObject)InternalFunctions.httpGET(serverHome + "api/issues/" + externalBugId + "?fields=created,updated,resolved,summary,description,project(id,name),reporter(ringId),customFields(projectCustomField(field(name)),value($type,ringId,buildLink,color(id),fullName,id,isResolved,localizedName,login,minutes,name,presentation,text))&$skip=" + skip + "&$top=" + pageSize, acToken);
             if (json.Count > 0)
             {
                 issueData.Add("updated", json["updated"].Value<string>());
@@ -2039,7 +2039,7 @@ namespace YouTrackDataSync
             {
                 if (usersEquivalent.ContainsKey(issueData["reporter"]))
                 {
-                    KeyValuePair<string, string> result = usersEquivalent.FirstOrDefault(x1 => x1.Key == issueData["reporter"]);
+                    KeyValuePair<string, string> result = usersEquivalent.FirstOrDefault(x => x.Key == issueData["reporter"]);
                     equivalentUserDetected = result.Value;
                 }
                 else
@@ -2052,7 +2052,7 @@ namespace YouTrackDataSync
             {
                 if (usersEquivalent.ContainsKey(issueData["Assignee"]))
                 {
-                    KeyValuePair<string, string> result = usersEquivalent.FirstOrDefault(x1 => x1.Key == issueData["Assignee"]);
+                    KeyValuePair<string, string> result = usersEquivalent.FirstOrDefault(x => x.Key == issueData["Assignee"]);
                     equivalentUserAssigned = result.Value;
                 }
                 else
@@ -2419,10 +2419,10 @@ namespace YouTrackDataSync
                                     connectionString += "/";
                                 }
 
-                                x = 500;
+                                pageSize = 500;
                                 skip = 0;
-                                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + externalBugId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x, acToken);
-                                skip += x;
+                                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + externalBugId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + pageSize, acToken);
+                                skip += pageSize;
                                 for (int count = 0; count < apiResponse.Count; count++)
                                 {
                                     var idC = apiResponse[count]["id"].Value<string>();
@@ -2573,10 +2573,10 @@ namespace YouTrackDataSync
                             //gets Attachments from the external issue
                             List<Attachment> oldAttachments = new List<Attachment>();
 
-                            x = 500;
+                            pageSize = 500;
                             skip = 0;
-                            var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + externalBugId + "/attachments?fields=id,name,removed,updated,size,base64Content,author(ringId)&$skip=" + skip + "&$top=" + x, acToken);
-                            skip += x;
+                            var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + externalBugId + "/attachments?fields=id,name,removed,updated,size,base64Content,author(ringId)&$skip=" + skip + "&$top=" + pageSize, acToken);
+                            skip += pageSize;
                             for (int count = 0; count < apiResponse.Count; count++)
                             {
                                 var isDeleted = apiResponse[count]["removed"].Value<bool>();
@@ -2997,10 +2997,10 @@ namespace YouTrackDataSync
                                     connectionString += "/";
                                 }
 
-                                x = 500;
+                                pageSize = 500;
                                 skip = 0;
-                                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + externalBugId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + x, acToken);
-                                skip += x;
+                                var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + externalBugId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + pageSize, acToken);
+                                skip += pageSize;
                                 for (int count = 0; count < apiResponse.Count; count++)
                                 {
                                     var idC = apiResponse[count]["id"].Value<string>();
@@ -3146,10 +3146,10 @@ namespace YouTrackDataSync
                             //gets Attachments from the external issue
                             List<Attachment> oldAttachments = new List<Attachment>();
 
-                            x = 500;
+                            pageSize = 500;
                             skip = 0;
-                            var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + externalBugId + "/attachments?fields=id,name,removed,updated,size,base64Content,author(ringId)&$skip=" + skip + "&$top=" + x, acToken);
-                            skip += x;
+                            var apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + externalBugId + "/attachments?fields=id,name,removed,updated,size,base64Content,author(ringId)&$skip=" + skip + "&$top=" + pageSize, acToken);
+                            skip += pageSize;
                             for (int count = 0; count < apiResponse.Count; count++)
                             {
                                 var isDeleted = apiResponse[count]["removed"].Value<bool>();
