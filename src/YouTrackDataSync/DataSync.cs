@@ -915,14 +915,14 @@ namespace YouTrackDataSync
             if (!string.IsNullOrEmpty(newIssueId) && incidentId > 0)
             {
                 //Sort by attachment ID
-                RemoteSort sort1 = new RemoteSort
+                RemoteSort attachmentSort = new RemoteSort
                 {
                     PropertyName = "ID",
                     SortAscending = true
                 };
 
                 //Gets Attachments from Spira
-                spiraSoapService.Document_RetrieveForArtifact((int)Constants.ArtifactType.Incident, (int)remoteIncident.IncidentId, null, sort1);
+                spiraSoapService.Document_RetrieveForArtifact((int)Constants.ArtifactType.Incident, (int)remoteIncident.IncidentId, null, attachmentSort);
 
 
                 //gets Attachments from the external issue
@@ -1006,20 +1006,20 @@ namespace YouTrackDataSync
                     //Adding the attachment to YouTrack
                     if (attachment.Value == "1")
                     {
-                        var spiraAttachment = spiraSoapService.Document_RetrieveById((int)attachment.Key);
-                        var blobSpiraAttachment = spiraSoapService.Document_OpenFile((int)attachment.Key);
+                        var spiraAttachment = spiraSoapService.Document_RetrieveById(attachment.Key);
+                        var blobSpiraAttachment = spiraSoapService.Document_OpenFile(attachment.Key);
 
-                        var date = new DateTimeOffset(DateTime.SpecifyKind((DateTime)spiraAttachment.UploadDate, DateTimeKind.Utc));
+                        var date = new DateTimeOffset(DateTime.SpecifyKind(spiraAttachment.UploadDate, DateTimeKind.Utc));
                         var unixDateTime = date.ToUnixTimeMilliseconds();
 
-                        var attachmentUrl = "";
+                        var attachmentAuthor = "";
                         var jsonData = "{";
                         jsonData += "\"base64Content\":\"multipart/form-data," + System.Convert.ToBase64String(blobSpiraAttachment) + "\",";
                         jsonData += "\"extension\":\"" + System.IO.Path.GetExtension(spiraAttachment.FilenameOrUrl).TrimStart('.') + "\",";
                         jsonData += "\"name\":\"" + spiraAttachment.FilenameOrUrl + "\",";
-                        if (!string.IsNullOrEmpty(attachmentUrl))
+                        if (!string.IsNullOrEmpty(attachmentAuthor))
                         {
-                            jsonData += "{ \"author\":{\"ringId\":\"" + attachmentUrl + "\"},";
+                            jsonData += "{ \"author\":{\"ringId\":\"" + attachmentAuthor + "\"},";
                         }
                         jsonData += "\"created\":\"" + unixDateTime + "\"";
                         jsonData += "}";
@@ -1033,20 +1033,20 @@ namespace YouTrackDataSync
                     }
                     else if(attachment.Value.StartsWith("3"))
                     {
-                        var spiraAttachment = spiraSoapService.Document_RetrieveById((int)attachment.Key);
-                        var blobSpiraAttachment = spiraSoapService.Document_OpenFile((int)attachment.Key);
+                        var spiraAttachment = spiraSoapService.Document_RetrieveById(attachment.Key);
+                        var blobSpiraAttachment = spiraSoapService.Document_OpenFile(attachment.Key);
 
-                        var date = new DateTimeOffset(DateTime.SpecifyKind((DateTime)spiraAttachment.EditedDate, DateTimeKind.Utc));
+                        var date = new DateTimeOffset(DateTime.SpecifyKind(spiraAttachment.EditedDate, DateTimeKind.Utc));
                         var unixDateTime = date.ToUnixTimeMilliseconds();
 
-                        var attachmentUrl = "";
+                        var attachmentAuthor = "";
                         var jsonData = "{";
                         jsonData += "\"base64Content\":\"multipart/form-data," + System.Convert.ToBase64String(blobSpiraAttachment) + "\",";
                         jsonData += "\"extension\":\"" + System.IO.Path.GetExtension(spiraAttachment.FilenameOrUrl).TrimStart('.') + "\",";
                         jsonData += "\"name\":\"" + spiraAttachment.FilenameOrUrl + "\",";
-                        if (!string.IsNullOrEmpty(attachmentUrl))
+                        if (!string.IsNullOrEmpty(attachmentAuthor))
                         {
-                            jsonData += "{ \"author\":{\"ringId\":\"" + attachmentUrl + "\"},";
+                            jsonData += "{ \"author\":{\"ringId\":\"" + attachmentAuthor + "\"},";
                         }
                         jsonData += "\"updated\":\"" + unixDateTime + "\"";
                         jsonData += "}";
@@ -1504,14 +1504,14 @@ namespace YouTrackDataSync
             {
 
                 //Sort by attachment ID
-                RemoteSort sort1 = new RemoteSort
+                RemoteSort attachmentSort = new RemoteSort
                 {
                     PropertyName = "ID",
                     SortAscending = true
                 };
 
                 //Gets Attachments from Spira
-                spiraSoapService.Document_RetrieveForArtifact((int)Constants.ArtifactType.Task, (int)remoteTask.TaskId, null, sort1);
+                spiraSoapService.Document_RetrieveForArtifact((int)Constants.ArtifactType.Task, (int)remoteTask.TaskId, null, attachmentSort);
 
 
                 //gets Attachments from the external issue
@@ -1595,20 +1595,20 @@ namespace YouTrackDataSync
                     //Adding the attachment to YouTrack
                     if (attachment.Value == "1")
                     {
-                        var spiraAttachment = spiraSoapService.Document_RetrieveById((int)attachment.Key);
-                        var blobSpiraAttachment = spiraSoapService.Document_OpenFile((int)attachment.Key);
+                        var spiraAttachment = spiraSoapService.Document_RetrieveById(attachment.Key);
+                        var blobSpiraAttachment = spiraSoapService.Document_OpenFile(attachment.Key);
 
-                        var date = new DateTimeOffset(DateTime.SpecifyKind((DateTime)spiraAttachment.UploadDate, DateTimeKind.Utc));
+                        var date = new DateTimeOffset(DateTime.SpecifyKind(spiraAttachment.UploadDate, DateTimeKind.Utc));
                         var unixDateTime = date.ToUnixTimeMilliseconds();
 
-                        var attachmentUrl = "";
+                        var attachmentAuthor = "";
                         var jsonData = "{";
                         jsonData += "\"base64Content\":\"multipart/form-data," + System.Convert.ToBase64String(blobSpiraAttachment) + "\",";
                         jsonData += "\"extension\":\"" + System.IO.Path.GetExtension(spiraAttachment.FilenameOrUrl).TrimStart('.') + "\",";
                         jsonData += "\"name\":\"" + spiraAttachment.FilenameOrUrl + "\",";
-                        if (!string.IsNullOrEmpty(attachmentUrl))
+                        if (!string.IsNullOrEmpty(attachmentAuthor))
                         {
-                            jsonData += "{ \"author\":{\"ringId\":\"" + attachmentUrl + "\"},";
+                            jsonData += "{ \"author\":{\"ringId\":\"" + attachmentAuthor + "\"},";
                         }
                         jsonData += "\"created\":\"" + unixDateTime + "\"";
                         jsonData += "}";
@@ -1622,20 +1622,20 @@ namespace YouTrackDataSync
                     }
                     else if (attachment.Value.StartsWith("3"))
                     {
-                        var spiraAttachment = spiraSoapService.Document_RetrieveById((int)attachment.Key);
-                        var blobSpiraAttachment = spiraSoapService.Document_OpenFile((int)attachment.Key);
+                        var spiraAttachment = spiraSoapService.Document_RetrieveById(attachment.Key);
+                        var blobSpiraAttachment = spiraSoapService.Document_OpenFile(attachment.Key);
 
-                        var date = new DateTimeOffset(DateTime.SpecifyKind((DateTime)spiraAttachment.EditedDate, DateTimeKind.Utc));
+                        var date = new DateTimeOffset(DateTime.SpecifyKind(spiraAttachment.EditedDate, DateTimeKind.Utc));
                         var unixDateTime = date.ToUnixTimeMilliseconds();
 
-                        var attachmentUrl = "";
+                        var attachmentAuthor = "";
                         var jsonData = "{";
                         jsonData += "\"base64Content\":\"multipart/form-data," + System.Convert.ToBase64String(blobSpiraAttachment) + "\",";
                         jsonData += "\"extension\":\"" + System.IO.Path.GetExtension(spiraAttachment.FilenameOrUrl).TrimStart('.') + "\",";
                         jsonData += "\"name\":\"" + spiraAttachment.FilenameOrUrl + "\",";
-                        if (!string.IsNullOrEmpty(attachmentUrl))
+                        if (!string.IsNullOrEmpty(attachmentAuthor))
                         {
-                            jsonData += "{ \"author\":{\"ringId\":\"" + attachmentUrl + "\"},";
+                            jsonData += "{ \"author\":{\"ringId\":\"" + attachmentAuthor + "\"},";
                         }
                         jsonData += "\"updated\":\"" + unixDateTime + "\"";
                         jsonData += "}";
@@ -2560,14 +2560,14 @@ namespace YouTrackDataSync
                         if (!string.IsNullOrEmpty(externalBugId) && incidentId > 0)
                         {
                             //Sort by attachment ID
-                            RemoteSort sort1 = new RemoteSort
+                            RemoteSort attachmentSort = new RemoteSort
                             {
                                 PropertyName = "ID",
                                 SortAscending = true
                             };
 
                             //Gets Attachments from Spira
-                            RemoteDocument[] documents = spiraSoapService.Document_RetrieveForArtifact((int)Constants.ArtifactType.Incident, (int)remoteIncident.IncidentId, null, sort1);
+                            RemoteDocument[] documents = spiraSoapService.Document_RetrieveForArtifact((int)Constants.ArtifactType.Incident, (int)remoteIncident.IncidentId, null, attachmentSort);
 
 
                             //gets Attachments from the external issue
@@ -2644,23 +2644,23 @@ namespace YouTrackDataSync
                                 {
                                     foreach (Attachment oldAttachment in oldAttachments)
                                     {
-                                        if (attachment.Key.ToString() == oldAttachment.internalAttachId && !oldAttachment.isDeleted)
+                                        if (attachment.Key == oldAttachment.internalAttachId && !oldAttachment.isDeleted)
                                         {
                                             //Creating the Attachment in Spira incidents
                                             List<RemoteLinkedArtifact> artifacts = new List<RemoteLinkedArtifact>();
                                             artifacts.Add(new RemoteLinkedArtifact { ArtifactId = remoteIncident.IncidentId.Value, ArtifactTypeId = (int)Constants.ArtifactType.Incident });
-                                            RemoteDocument attachment2 = new RemoteDocument();
-                                            attachment2.AttachmentTypeId = (int)Constants.AttachmentType.FileAttachment;
-                                            attachment2.EditedDate = DateTime.Now;
-                                            attachment2.Size = oldAttachment.fileSize;
-                                            attachment2.UploadDate = oldAttachment.creationDate;
-                                            attachment2.AttachedArtifacts = artifacts.ToArray();
-                                            attachment2.AttachmentTypeName = oldAttachment.fileName;
-                                            attachment2.Description = oldAttachment.description;
-                                            attachment2.ProjectId = projectId;
-                                            attachment2.FilenameOrUrl = oldAttachment.fileName;
-                                            spiraSoapService.Document_AddFile(attachment2, oldAttachment.buffer);
-                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " created in Spira " + "" + "\n", EventLogEntryType.Information);
+                                            RemoteDocument spiraAttachment = new RemoteDocument();
+                                            spiraAttachment.AttachmentTypeId = (int)Constants.AttachmentType.FileAttachment;
+                                            spiraAttachment.EditedDate = DateTime.Now;
+                                            spiraAttachment.Size = oldAttachment.fileSize;
+                                            spiraAttachment.UploadDate = oldAttachment.creationDate;
+                                            spiraAttachment.AttachedArtifacts = artifacts.ToArray();
+                                            spiraAttachment.AttachmentTypeName = oldAttachment.fileName;
+                                            spiraAttachment.Description = oldAttachment.description;
+                                            spiraAttachment.ProjectId = projectId;
+                                            spiraAttachment.FilenameOrUrl = oldAttachment.fileName;
+                                            spiraSoapService.Document_AddFile(spiraAttachment, oldAttachment.buffer);
+                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " created in Spira \n", EventLogEntryType.Information);
 
                                         }
                                     }
@@ -2671,11 +2671,11 @@ namespace YouTrackDataSync
                                 {
                                     foreach (Attachment oldAttachment in oldAttachments)
                                     {
-                                        if (attachment.Key.ToString() == oldAttachment.internalAttachId)
+                                        if (attachment.Key == oldAttachment.internalAttachId)
                                         {
                                             //Deleting the Attachment in Spira incidents
                                             spiraSoapService.Document_Delete(oldAttachment.spiraAttachId);
-                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " deleted in Spira" + "" + "\n", EventLogEntryType.Information);
+                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " deleted in Spira\n", EventLogEntryType.Information);
 
                                         }
                                     }
@@ -2685,7 +2685,7 @@ namespace YouTrackDataSync
                                 {
                                     foreach (Attachment oldAttachment in oldAttachments)
                                     {
-                                        if (attachment.Key.ToString() == oldAttachment.internalAttachId)
+                                        if (attachment.Key == oldAttachment.internalAttachId)
                                         {
                                             //Updating the Attachment in Spira incidents
                                             spiraSoapService.Document_Delete(oldAttachment.spiraAttachId);
@@ -2693,16 +2693,16 @@ namespace YouTrackDataSync
                                             //Creating the Attachment in Spira incidents
                                             List<RemoteLinkedArtifact> artifacts = new List<RemoteLinkedArtifact>();
                                             artifacts.Add(new RemoteLinkedArtifact { ArtifactId = remoteIncident.IncidentId.Value, ArtifactTypeId = (int)Constants.ArtifactType.Incident });
-                                            RemoteDocument attachment2 = new RemoteDocument();
-                                            attachment2.AttachmentTypeName = oldAttachment.fileName;
-                                            attachment2.AttachmentTypeId = (int)Constants.AttachmentType.FileAttachment;
-                                            attachment2.Description = oldAttachment.description;
-                                            attachment2.ProjectId = projectId;
-                                            attachment2.FilenameOrUrl = oldAttachment.fileName;
-                                            attachment2.AttachedArtifacts = artifacts.ToArray();
-                                            spiraSoapService.Document_AddFile(attachment2, oldAttachment.buffer);
+                                            RemoteDocument spiraAttachment = new RemoteDocument();
+                                            spiraAttachment.AttachmentTypeName = oldAttachment.fileName;
+                                            spiraAttachment.AttachmentTypeId = (int)Constants.AttachmentType.FileAttachment;
+                                            spiraAttachment.Description = oldAttachment.description;
+                                            spiraAttachment.ProjectId = projectId;
+                                            spiraAttachment.FilenameOrUrl = oldAttachment.fileName;
+                                            spiraAttachment.AttachedArtifacts = artifacts.ToArray();
+                                            spiraSoapService.Document_AddFile(spiraAttachment, oldAttachment.buffer);
 
-                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " updated in Spira" + "" + "\n", EventLogEntryType.Information);
+                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " updated in Spira\n", EventLogEntryType.Information);
                                         }
                                     }
                                 }
@@ -3096,21 +3096,21 @@ namespace YouTrackDataSync
                                     {
                                         try
                                         {
-                                            RemoteComment remoteCommentL = new RemoteComment();
+                                            RemoteComment remoteComment = new RemoteComment();
                                             var commentText = oldComments[i].body;
                                             if (!commentText.Contains(DATA_SYNC_COMMENT_TOKEN))
                                             {
                                                 commentText = commentText + " " + DATA_SYNC_COMMENT_TOKEN + " " + oldComments[i].commentId + "]";
                                             }
-                                            remoteCommentL.Text = commentText;
+                                            remoteComment.Text = commentText;
                                             if (!string.IsNullOrEmpty(oldComments[i].creatorId))
                                             {
-                                                remoteCommentL.UserId = int.Parse(oldComments[i].creatorId);
+                                                remoteComment.UserId = int.Parse(oldComments[i].creatorId);
                                             }
-                                            remoteCommentL.CreationDate = oldComments[i].creationDate;
-                                            remoteCommentL.IsDeleted = oldComments[i].isDeleted;
-                                            remoteCommentL.ArtifactId = oldComments[i].spiraParentId;
-                                            spiraSoapService.Task_CreateComment(remoteCommentL);
+                                            remoteComment.CreationDate = oldComments[i].creationDate;
+                                            remoteComment.IsDeleted = oldComments[i].isDeleted;
+                                            remoteComment.ArtifactId = oldComments[i].spiraParentId;
+                                            spiraSoapService.Task_CreateComment(remoteComment);
                                         }
                                         catch (Exception exception)
                                         {
@@ -3133,14 +3133,14 @@ namespace YouTrackDataSync
                         {
 
                             //Sort by attachment ID
-                            RemoteSort sort1 = new RemoteSort
+                            RemoteSort attachmentSort = new RemoteSort
                             {
                                 PropertyName = "ID",
                                 SortAscending = true
                             };
 
                             //Gets Attachments from Spira
-                            RemoteDocument[] documents = spiraSoapService.Document_RetrieveForArtifact((int)Constants.ArtifactType.Task, (int)remoteTask.TaskId, null, sort1);
+                            RemoteDocument[] documents = spiraSoapService.Document_RetrieveForArtifact((int)Constants.ArtifactType.Task, (int)remoteTask.TaskId, null, attachmentSort);
 
 
                             //gets Attachments from the external issue
@@ -3217,23 +3217,23 @@ namespace YouTrackDataSync
                                 {
                                     foreach (Attachment oldAttachment in oldAttachments)
                                     {
-                                        if (attachment.Key.ToString() == oldAttachment.internalAttachId && !oldAttachment.isDeleted)
+                                        if (attachment.Key == oldAttachment.internalAttachId && !oldAttachment.isDeleted)
                                         {
                                             //Creating the Attachment in Spira tasks
                                             List<RemoteLinkedArtifact> artifacts = new List<RemoteLinkedArtifact>();
                                             artifacts.Add(new RemoteLinkedArtifact { ArtifactId = remoteTask.TaskId.Value, ArtifactTypeId = (int)Constants.ArtifactType.Task });
-                                            RemoteDocument attachment2 = new RemoteDocument();
-                                            attachment2.AttachmentTypeId = (int)Constants.AttachmentType.FileAttachment;
-                                            attachment2.EditedDate = DateTime.Now;
-                                            attachment2.Size = oldAttachment.fileSize;
-                                            attachment2.UploadDate = oldAttachment.creationDate;
-                                            attachment2.AttachedArtifacts = artifacts.ToArray();
-                                            attachment2.AttachmentTypeName = oldAttachment.fileName;
-                                            attachment2.Description = oldAttachment.description;
-                                            attachment2.ProjectId = projectId;
-                                            attachment2.FilenameOrUrl = oldAttachment.fileName;
-                                            spiraSoapService.Document_AddFile(attachment2, oldAttachment.buffer);
-                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " created in Spira " + "" + "\n", EventLogEntryType.Information);
+                                            RemoteDocument spiraAttachment = new RemoteDocument();
+                                            spiraAttachment.AttachmentTypeId = (int)Constants.AttachmentType.FileAttachment;
+                                            spiraAttachment.EditedDate = DateTime.Now;
+                                            spiraAttachment.Size = oldAttachment.fileSize;
+                                            spiraAttachment.UploadDate = oldAttachment.creationDate;
+                                            spiraAttachment.AttachedArtifacts = artifacts.ToArray();
+                                            spiraAttachment.AttachmentTypeName = oldAttachment.fileName;
+                                            spiraAttachment.Description = oldAttachment.description;
+                                            spiraAttachment.ProjectId = projectId;
+                                            spiraAttachment.FilenameOrUrl = oldAttachment.fileName;
+                                            spiraSoapService.Document_AddFile(spiraAttachment, oldAttachment.buffer);
+                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " created in Spira \n", EventLogEntryType.Information);
 
                                         }
                                     }
@@ -3244,11 +3244,11 @@ namespace YouTrackDataSync
                                 {
                                     foreach (Attachment oldAttachment in oldAttachments)
                                     {
-                                        if (attachment.Key.ToString() == oldAttachment.internalAttachId)
+                                        if (attachment.Key == oldAttachment.internalAttachId)
                                         {
                                             //Deleting the Attachment in Spira tasks
                                             spiraSoapService.Document_Delete(oldAttachment.spiraAttachId);
-                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " deleted in Spira" + "" + "\n", EventLogEntryType.Information);
+                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " deleted in Spira\n", EventLogEntryType.Information);
 
                                         }
                                     }
@@ -3258,7 +3258,7 @@ namespace YouTrackDataSync
                                 {
                                     foreach (Attachment oldAttachment in oldAttachments)
                                     {
-                                        if (attachment.Key.ToString() == oldAttachment.internalAttachId)
+                                        if (attachment.Key == oldAttachment.internalAttachId)
                                         {
                                             //Updating the Attachment in Spira tasks
                                             spiraSoapService.Document_Delete(oldAttachment.spiraAttachId);
@@ -3266,16 +3266,16 @@ namespace YouTrackDataSync
                                             //Creating the Attachment in Spira tasks
                                             List<RemoteLinkedArtifact> artifacts = new List<RemoteLinkedArtifact>();
                                             artifacts.Add(new RemoteLinkedArtifact { ArtifactId = remoteTask.TaskId.Value, ArtifactTypeId = (int)Constants.ArtifactType.Task });
-                                            RemoteDocument attachment2 = new RemoteDocument();
-                                            attachment2.AttachmentTypeName = oldAttachment.fileName;
-                                            attachment2.AttachmentTypeId = (int)Constants.AttachmentType.FileAttachment;
-                                            attachment2.Description = oldAttachment.description;
-                                            attachment2.ProjectId = projectId;
-                                            attachment2.FilenameOrUrl = oldAttachment.fileName;
-                                            attachment2.AttachedArtifacts = artifacts.ToArray();
-                                            spiraSoapService.Document_AddFile(attachment2, oldAttachment.buffer);
+                                            RemoteDocument spiraAttachment = new RemoteDocument();
+                                            spiraAttachment.AttachmentTypeName = oldAttachment.fileName;
+                                            spiraAttachment.AttachmentTypeId = (int)Constants.AttachmentType.FileAttachment;
+                                            spiraAttachment.Description = oldAttachment.description;
+                                            spiraAttachment.ProjectId = projectId;
+                                            spiraAttachment.FilenameOrUrl = oldAttachment.fileName;
+                                            spiraAttachment.AttachedArtifacts = artifacts.ToArray();
+                                            spiraSoapService.Document_AddFile(spiraAttachment, oldAttachment.buffer);
 
-                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " updated in Spira" + "" + "\n", EventLogEntryType.Information);
+                                            LogTraceEvent(eventLog, "Attachment " + oldAttachment.fileName + " updated in Spira\n", EventLogEntryType.Information);
                                         }
                                     }
                                 }
@@ -3484,32 +3484,32 @@ namespace YouTrackDataSync
                                         break;
                                     case Constants.CustomPropertyType.Decimal:
                                         {
-                                            decimal value2;
+                                            decimal decimalValue;
                                             //Handle a NULL value
-                                            if (externalSystemCustomFieldValues[fieldName] == null || !Decimal.TryParse(externalSystemCustomFieldValues[fieldName], out value2))
+                                            if (externalSystemCustomFieldValues[fieldName] == null || !Decimal.TryParse(externalSystemCustomFieldValues[fieldName], out decimalValue))
                                             {
                                                 //Set to null
                                                 InternalFunctions.SetCustomPropertyValue(remoteArtifact, customProperty.PropertyNumber, (decimal?)null);
                                             }
                                             else
                                             {
-                                                InternalFunctions.SetCustomPropertyValue(remoteArtifact, customProperty.PropertyNumber, value2);
+                                                InternalFunctions.SetCustomPropertyValue(remoteArtifact, customProperty.PropertyNumber, decimalValue);
                                                 LogTraceEvent(eventLog, "Setting YouTrack field " + mapping.ExternalKey + " value '" + externalSystemCustomFieldValues[fieldName] + "' on artifact\n", EventLogEntryType.Information);
                                             }
                                         }
                                         break;
                                     case Constants.CustomPropertyType.Integer:
                                         {
-                                            int value3;
+                                            int integerValue;
                                             //Handle a NULL value
-                                            if (externalSystemCustomFieldValues[fieldName] == null || !Int32.TryParse(externalSystemCustomFieldValues[fieldName], out value3))
+                                            if (externalSystemCustomFieldValues[fieldName] == null || !Int32.TryParse(externalSystemCustomFieldValues[fieldName], out integerValue))
                                             {
                                                 //Set to null
                                                 InternalFunctions.SetCustomPropertyValue(remoteArtifact, customProperty.PropertyNumber, (int?)null);
                                             }
                                             else
                                             {
-                                                InternalFunctions.SetCustomPropertyValue(remoteArtifact, customProperty.PropertyNumber, value3);
+                                                InternalFunctions.SetCustomPropertyValue(remoteArtifact, customProperty.PropertyNumber, integerValue);
                                                 LogTraceEvent(eventLog, "Setting YouTrack field " + mapping.ExternalKey + " value '" + externalSystemCustomFieldValues[fieldName] + "' on artifact\n", EventLogEntryType.Information);
                                             }
                                         }
