@@ -188,14 +188,14 @@ namespace YouTrackDataSync
                 SoapServiceClient spiraSoapService = SpiraClientFactory.CreateClient(new Uri(this.webServiceBaseUrl + @"/Services/v5_0/SoapService.svc"));
 
 
-                var apiURL = custom01;
-                if (string.IsNullOrEmpty(apiURL))
+                var accessToken = custom01;
+                if (string.IsNullOrEmpty(accessToken))
                 {
                     LogErrorEvent("ER01 Unable to authenticate with YouTrack API, stopping data-synchronization. Please verify if your access token is correct.", EventLogEntryType.Error);
                     return ServiceReturnType.Failure;
                 }
 
-                Dictionary<string, object> localUserIds = InternalFunctions.GetUserIds(apiURL, connectionString);
+                Dictionary<string, object> localUserIds = InternalFunctions.GetUserIds(accessToken, connectionString);
 
                 //Get/store the name of the external product
                 string externalProductName = spiraSoapService.System_GetProductName();
@@ -326,8 +326,7 @@ namespace YouTrackDataSync
                     int remoteIncidentPageSize = 100;
                     for (int i = incidentPageIndex; i <= count; i += remoteIncidentPageSize)
                     {
-                        RemoteIncident[] tempRemoteIncident = spiraSoapService.Incident_Retrieve(new RemoteFilter[] { dateFilter }, sort, i, 100);
-                        remoteIncidents.AddRange(tempRemoteIncident);
+                        remoteIncidents.AddRange(spiraSoapService.Incident_Retrieve(new RemoteFilter[] { dateFilter }, sort, i, remoteIncidentPageSize));
                     }
                     LogTraceEvent(eventLog, "Found " + remoteIncidents.Count.ToString() + " new incidents in " + externalProductName, EventLogEntryType.Information);
 
@@ -338,8 +337,7 @@ namespace YouTrackDataSync
                     int remoteTaskPageSize = 100;
                     for (int i = taskPageIndex; i <= taskCount; i += remoteTaskPageSize)
                     {
-                        RemoteTask[] tempRemoteTask = spiraSoapService.Task_Retrieve(new RemoteFilter[] { dateFilter }, sort, i, 100);
-                        remoteTasks.AddRange(tempRemoteTask);
+                        remoteTasks.AddRange(spiraSoapService.Task_Retrieve(new RemoteFilter[] { dateFilter }, sort, i, remoteTaskPageSize));
                     }
                     LogTraceEvent(eventLog, "Found " + remoteTasks.Count.ToString() + " new tasks in " + externalProductName, EventLogEntryType.Information);
 
@@ -652,7 +650,7 @@ namespace YouTrackDataSync
 
             #endregion
 
-            #region Create or Update Task
+            #region Create or Update Bug
 
             string newIssueId = "";
 
@@ -774,10 +772,9 @@ namespace YouTrackDataSync
                         oldComments.Add(new Comment(idC, bodyC, equivalentAuthorC, dateC.DateTime, deletedC, newIssueId, incidentId, 0));
                     }
 
-                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + pageSize;
                     try
                     {
-                        apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
+                        apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + pageSize, acToken);
                     }
                     catch (Exception)
                     {
@@ -948,10 +945,9 @@ namespace YouTrackDataSync
                         oldAttachments.Add(new Attachment(idOfAttachment, -1, nameOfFile, "", "", date.DateTime, "", sizeOfAttachment, null, isDeleted, 1));
                     }
 
-                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + pageSize;
                     try
                     {
-                        apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
+                        apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + pageSize, acToken);
                     }
                     catch (Exception)
                     {
@@ -1239,7 +1235,7 @@ namespace YouTrackDataSync
 
             #endregion
 
-            #region Create or Update Bug
+            #region Create or Update Task
 
             string newIssueId = "";
 
@@ -1362,10 +1358,9 @@ namespace YouTrackDataSync
                         oldComments.Add(new Comment(idC, bodyC, equivalentAuthorC, dateC.DateTime, deletedC, newIssueId, taskId, 0));
                     }
 
-                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + pageSize;
                     try
                     {
-                        apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
+                        apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/comments?fields=id,text,created,updated,author(ringId),issue,deleted,attachments&$skip=" + skip + "&$top=" + pageSize, acToken);
                     }
                     catch (Exception)
                     {
@@ -1537,10 +1532,9 @@ namespace YouTrackDataSync
                         oldAttachments.Add(new Attachment(idOfAttachment, -1, nameOfFile, "", "", date.DateTime, "", sizeOfAttachment, null, isDeleted, 1));
                     }
 
-                    var apiResponseString = connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + pageSize;
                     try
                     {
-                        apiResponse = (JArray)InternalFunctions.httpGET(apiResponseString, acToken);
+                        apiResponse = (JArray)InternalFunctions.httpGET(connectionString + "api/issues/" + newIssueId + "/attachments?fields=id,name,removed,updated,size&$skip=" + skip + "&$top=" + pageSize, acToken);
                     }
                     catch (Exception)
                     {
@@ -3747,8 +3741,7 @@ namespace YouTrackDataSync
         {
             if (this.autoMapUsers)
             {
-                Dictionary<string, object> localUserIds = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase); ;
-                localUserIds = InternalFunctions.GetUserIds(accessToken, connectionString);
+                Dictionary<string, object> localUserIds = InternalFunctions.GetUserIds(accessToken, connectionString);
                 if (localUserIds.ContainsKey(internalName))
                 {
                     RemoteDataMapping mapping = new RemoteDataMapping();
